@@ -29,9 +29,8 @@ namespace CALBEREL.Atlas.MessageStore
             // Create and start the message store services here
             try
             {
-                string processFilePath = Process.GetCurrentProcess().MainModule.FileName;
-                string directory = processFilePath.Substring(0, processFilePath.LastIndexOf('\\')) + "\\MailServer\\Settings\\local_xml\\";
-                if (!Directory.Exists(directory))
+                string directory = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "MailServer", "Settings", "local_xml");
+                if (!System.IO.Directory.Exists(directory))
                 {
                     Log.Module.LOG_ERROR("CALBEREL.Atlas.MessageStore.MessageStoreModuleInfo", new ATFormatString(ResX.Ids_ConfigDirectoryNotFound(directory)));
                 }
@@ -58,9 +57,9 @@ namespace CALBEREL.Atlas.MessageStore
                         MessageStoreServices.Instance.UpdateMailServerSettings();
                         MessageStoreServices.Instance.UpdateMailServerRelaySettings();
                     }
-                    MessageStoreServices.Instance.UpdateRelaySettings(RelayTypes.Incoming);
-                    MessageStoreServices.Instance.UpdateRelaySettings(RelayTypes.OutgoingInternal);
-                    MessageStoreServices.Instance.UpdateRelaySettings(RelayTypes.OutgoingExternal);
+                    MessageStoreServices.Instance.UpdateRelaySettings(RelayTypes.Fax);
+                    MessageStoreServices.Instance.UpdateRelaySettings(RelayTypes.Sms);
+                    MessageStoreServices.Instance.UpdateRelaySettings(RelayTypes.VoiceMail);
                     MessageStoreServices.Instance.UpdateSecuritySMTPSettings();
                     MessageStoreServices.Instance.StartMessageStoreService();
                     MessageStoreMailSender.Instance.Start();

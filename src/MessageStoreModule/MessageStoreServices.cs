@@ -131,9 +131,9 @@ namespace CALBEREL.Atlas.MessageStore
 		{
 			try
 			{
-				if (!Directory.Exists(a_path))
+				if (!System.IO.Directory.Exists(a_path))
 				{
-					Directory.CreateDirectory(a_path);
+					System.IO.Directory.CreateDirectory(a_path);
 				}
 			}
 			catch (Exception exc)
@@ -250,7 +250,7 @@ namespace CALBEREL.Atlas.MessageStore
 				}
 				DateTime searchTime = DateTime.Parse(parts[0]);
 				parts.RemoveAt(0);
-				var path = this.m_ServerApi.MailStorePath + "Mailboxes\\" + userGuid + "\\" + LumiSoft.MailServer.Core.Encode_IMAP_UTF7_String("Inbox");
+				var path = Path.Combine(this.m_ServerApi.MailStorePath, "Mailboxes", userGuid.ToString(), LumiSoft.MailServer.Core.Encode_IMAP_UTF7_String("Inbox"));
 				System.IO.DirectoryInfo dir = new System.IO.DirectoryInfo(path);
 				if (!dir.Exists)
 				{
@@ -546,7 +546,7 @@ namespace CALBEREL.Atlas.MessageStore
 					}
 
 					//delete user directory
-					var path = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, string.Format(@"MailServer\MailStore\Mailboxes\{0}\", a_userAtlasGuid));
+					var path = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "MailServer", "MailStore", "Mailboxes", a_userAtlasGuid.ToString());
 
 					if (System.IO.Directory.Exists(path))
 					{
@@ -592,7 +592,7 @@ namespace CALBEREL.Atlas.MessageStore
 					m_ServerApi.DeleteAllAtlasUsers();
 
 					// delete user diretory including all submitted files and directories (recursive)
-					var path = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "MailServer\\MailStore\\Mailboxes\\");
+					var path = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "MailServer", "MailStore", "Mailboxes");
 
 					if (System.IO.Directory.Exists(path))
 					{
@@ -1470,72 +1470,71 @@ namespace CALBEREL.Atlas.MessageStore
 				var settings = dataset.Tables["Settings"].Rows[0];
 				var paths = new System.Collections.Specialized.StringDictionary();
 
-				var path = Process.GetCurrentProcess().MainModule.FileName;
-				path = path.Substring(0, path.LastIndexOf('\\')) + "\\";
+				var path = AppDomain.CurrentDomain.BaseDirectory;
 
 				var currpath = settings["Server_LogPath"].ToString();
 				if (currpath == string.Empty)
 				{
-					currpath = path + "Logs\\Server\\";
+					currpath = Path.Combine(path, "Logs", "Server");
 				}
-				if (!currpath.EndsWith("\\"))
+				if (!currpath.EndsWith(Path.DirectorySeparatorChar))
 				{
-					currpath += "\\";
+					currpath += Path.DirectorySeparatorChar;
 				}
 				paths.Add("server.log", currpath);
 
 				currpath = settings["Relay_LogPath"].ToString();
 				if (currpath == string.Empty)
 				{
-					currpath = path + "Logs\\Relay\\";
+					currpath = Path.Combine(path, "Logs", "Relay");
 				}
-				if (!currpath.EndsWith("\\"))
+				if (!currpath.EndsWith(Path.DirectorySeparatorChar))
 				{
-					currpath += "\\";
+					currpath += Path.DirectorySeparatorChar;
 				}
 				paths.Add("relay_*.log", currpath);
 
 				currpath = settings["SMTP_LogPath"].ToString();
 				if (currpath == string.Empty)
 				{
-					currpath = path + "Logs\\SMTP\\";
+					currpath = Path.Combine(path, "Logs", "SMTP");
 				}
-				if (!currpath.EndsWith("\\"))
+				if (!currpath.EndsWith(Path.DirectorySeparatorChar))
 				{
-					currpath += "\\";
+					currpath += Path.DirectorySeparatorChar;
 				}
 				paths.Add("smtpCmds_*.log", currpath);
 
 				currpath = settings["POP3_LogPath"].ToString();
 				if (currpath == string.Empty)
 				{
-					currpath = path + "Logs\\POP3\\";
+					currpath = Path.Combine(path, "Logs", "POP3");
 				}
-				if (!currpath.EndsWith("\\"))
+				if (!currpath.EndsWith(Path.DirectorySeparatorChar))
 				{
-					currpath += "\\";
+					currpath += Path.DirectorySeparatorChar;
 				}
 				paths.Add("pop3Cmds_*.log", currpath);
 
 				currpath = settings["IMAP_LogPath"].ToString();
 				if (currpath == string.Empty)
 				{
-					currpath = path + "Logs\\IMAP\\";
+					currpath = Path.Combine(path, "Logs", "IMAP");
 				}
-				if (!currpath.EndsWith("\\"))
+				if (!currpath.EndsWith(Path.DirectorySeparatorChar))
 				{
-					currpath += "\\";
+					currpath += Path.DirectorySeparatorChar;
 				}
 				paths.Add("imapCmds_*.log", currpath);
 
 				currpath = settings["FetchPOP3_LogPath"].ToString();
 				if (currpath == string.Empty)
 				{
-					currpath = path + "Logs\\FetchPOP3\\";
+					currpath = Path.Combine(path, "Logs", "FetchPOP3");
 				}
-				if (!currpath.EndsWith("\\"))
+				if (!currpath.EndsWith(Path.DirectorySeparatorChar))
 				{
-					currpath += "\\";
+					currpath += Path.DirectorySeparatorChar;
 				}
 				paths.Add("fetchPOP3_*.log", currpath);
 
@@ -1592,7 +1591,7 @@ namespace CALBEREL.Atlas.MessageStore
 			m_cleaning = true;
 			try
 			{
-				var searchPath = m_ServerApi.MailStorePath + "Mailboxes\\";
+				var searchPath = Path.Combine(m_ServerApi.MailStorePath, "Mailboxes");
 
 				SearchDirectory(new DirectoryInfo(searchPath), a_date);
 
