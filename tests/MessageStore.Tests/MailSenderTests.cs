@@ -103,7 +103,7 @@ namespace MessageStore.Tests
         }
 
         [Fact]
-        public void SendEmailAsyncDeliversUntilTheModuleStops()
+        public void SendEmailAsyncDeliversWhileTheModuleRuns()
         {
             m_sender.SendEmailAsync(new MailItem { To = "anna@IVMailServer.local", Subject = "Queued" });
             Received("Queued");
@@ -111,6 +111,9 @@ namespace MessageStore.Tests
             m_module.Stop();
             m_sender.SendEmailAsync(new MailItem { To = "anna@IVMailServer.local", Subject = "After stop" });
             Assert.False(Host.WaitFor(() => m_smtpServer.ReceivedEmailCount > 1));
+
+            m_module.Init();
+            Received("After stop");
         }
 
         [Fact]
