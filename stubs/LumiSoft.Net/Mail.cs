@@ -1,7 +1,6 @@
 // Stand-in for the part of LumiSoft.Net (not served by any registry) that the message store calls:
 // the mail message model, its headers, and SMTP_Client.QuickSendSmartHost, which sends through MailKit.
 using System;
-using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Globalization;
 using System.Linq;
