@@ -277,7 +277,7 @@ namespace CALBEREL.Atlas.MessageStore
 								continue;
 							}
 							bool match = false;
-							if (parts.Count < 2)
+							if (parts.Count < 1)
 							{
 								match = true;
 							}

@@ -93,6 +93,8 @@ namespace MessageStore.Tests
             Assert.Equal(new[] { "2", "3", "4" }, uids);
             Assert.True(Services.SearchUserMailbox(anna, "2026-01-01 00:00:00; Voicemail; Fax", out uids, out error));
             Assert.Equal(new[] { "2", "3" }, uids);
+            Assert.True(Services.SearchUserMailbox(anna, "2026-01-01 00:00:00; Fax", out uids, out error));
+            Assert.Equal(new[] { "3" }, uids);
 
             Assert.False(Services.SearchUserMailbox(new ATClientIdentity { UserGuid = ATServices.UserXSAtlasAdminGuid }, "2026-01-01", out uids, out error));
             Assert.StartsWith("Invalid user guid", error);
