@@ -170,7 +170,7 @@ namespace CALBEREL.Atlas.MessageStore
                 this.AddFromDisplayName(a_mailMessage);
                 this.AddDateIfNecessary(a_mailMessage);
 
-                if (!this.IsAvailable())
+                if (!this.IsAvailable() && a_mailMessage.To != null)
                 {
                     var toList = a_mailMessage.To.ToArray();
 
@@ -228,10 +228,8 @@ namespace CALBEREL.Atlas.MessageStore
                     {
                         toEmail = toEntry.Address.Replace(" ", String.Empty);
 
-                        a_mailMessage.To = new Mail_t_AddressList
-                        {
-                            new Mail_t_Mailbox(toEntry.DisplayName, toEmail)
-                        };
+                        a_mailMessage.To.Remove(toEntry);
+                        a_mailMessage.To.Insert(0, new Mail_t_Mailbox(toEntry.DisplayName, toEmail));
                     }
                     else
                     {
@@ -398,6 +396,11 @@ namespace CALBEREL.Atlas.MessageStore
                         m_sendAsyncSemaphore.Release(WORKER_COUNT);
 
                         var allFinished = WaitHandle.WaitAll(m_sendAsyncWorkerFinishEvent, TimeSpan.FromSeconds(45));
+                        if (allFinished)
+                        {
+                            foreach (var finishEvent in m_sendAsyncWorkerFinishEvent)
+                                finishEvent.Dispose();
+                        }
 
                         foreach (var worker in m_sendAsyncWorkerThreads)
                         {
@@ -473,6 +476,7 @@ namespace CALBEREL.Atlas.MessageStore
             lock (m_sendAsyncQueue)
             {
                 m_sendAsyncQueue.Clear();
+                while (m_sendAsyncSemaphore.WaitOne(0)) { }
             }
         }
 

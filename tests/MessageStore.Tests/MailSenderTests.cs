@@ -63,7 +63,7 @@ namespace MessageStore.Tests
             var message = new Mail_Message
             {
                 From = new Mail_t_MailboxList { new Mail_t_Mailbox("Jonas", "jonas keller@example.com") },
-                To = new Mail_t_AddressList { new Mail_t_Mailbox(null, "anna berger@IVMailServer.local") },
+                To = new Mail_t_AddressList { new Mail_t_Mailbox(null, "anna berger@IVMailServer.local"), new Mail_t_Mailbox(null, "jonas@IVMailServer.local") },
                 Subject = "Own sender"
             };
             m_sender.SendEmail(message);
@@ -71,7 +71,7 @@ namespace MessageStore.Tests
             var mail = Received("Own sender");
             Assert.Equal("jonaskeller@example.com", mail.FromAddress.Address);
             Assert.Contains("Jonas", mail.Headers["From"]);
-            Assert.Equal("annaberger@IVMailServer.local", mail.ToAddresses.Single().Address);
+            Assert.Equal(new[] { "annaberger@IVMailServer.local", "jonas@IVMailServer.local" }, mail.ToAddresses.Select(a_to => a_to.Address));
         }
 
         [Fact]
