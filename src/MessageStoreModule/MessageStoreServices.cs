@@ -162,7 +162,9 @@ namespace CALBEREL.Atlas.MessageStore
 					settings["IMAP_LogPath"] = a_path;
 
 					var relayStorePath = settings["RelayStore"].ToString();
-					relayStorePath = relayStorePath.Replace(Path.GetPathRoot(relayStorePath), Path.GetPathRoot(a_path));
+					var relayStoreRoot = Path.GetPathRoot(relayStorePath);
+					if (!string.IsNullOrEmpty(relayStoreRoot))
+						relayStorePath = relayStorePath.Replace(relayStoreRoot, Path.GetPathRoot(a_path));
 					settings["RelayStore"] = relayStorePath;
 
 					m_ServerApi.UpdateSettings(dataset.Tables["Settings"].Rows[0]);
@@ -778,7 +780,7 @@ namespace CALBEREL.Atlas.MessageStore
 				catch (Exception exc)
 				{
 					Log.Module.LOG_ERROR("CALBEREL.Atlas.MessageStore.UpdateMailServerRelaySettings (Exception)", exc);
-					break;
+					throw;
 				}
 				finally
 				{
@@ -803,7 +805,8 @@ namespace CALBEREL.Atlas.MessageStore
 				{
 					if (!string.IsNullOrEmpty(mailserver))
 					{
-						m_ServerApi.AddSecurityEntry(ATGuid.NewGuid().ToString(), "Allow relay to External Mailserver: " + mailserver, "SMTP", "IP", "Allow Relay", mailserver, IP_to_long(mailserver), IP_to_long(mailserver));
+						string mailserverIp = ATIPServices.GetIPAddress(mailserver);
+						m_ServerApi.AddSecurityEntry(ATGuid.NewGuid().ToString(), "Allow relay to External Mailserver: " + mailserver, "SMTP", "IP", "Allow Relay", mailserverIp, IP_to_long(mailserverIp), IP_to_long(mailserverIp));
 					}
 				}
 			}

@@ -78,6 +78,14 @@ namespace MessageStore.Tests
             Services.UpdateMailServerRelaySettings();
             Assert.Equal(new[] { "Allow relay to External Mailserver: 127.0.0.1", "Allow relay to every External Mailserver." }, Security());
 
+            Host.ChangeSettings(a_settings =>
+            {
+                a_settings.CheckIncomingMailservers = true;
+                a_settings.IncomingMailservers = new ATStringCollection { "localhost" };
+            });
+            Services.UpdateMailServerRelaySettings();
+            Assert.Equal(new[] { "127.0.0.1", "127.0.0.1" }, Host.Values("Security", "Security", "Content"));
+
             Host.ChangeSettings(a_settings => a_settings.CheckExternalMailserver = false);
             Services.UpdateMailServerRelaySettings();
             Assert.Empty(Security());
