@@ -65,7 +65,11 @@ namespace CALBEREL.Atlas.MessageStore
                     MessageStoreMailSender.Instance.Start();
                 }
             }
-            catch { }
+            catch (Exception ex)
+            {
+                Log.Module.LOG_ERROR("CALBEREL.Atlas.MessageStore.MessageStoreModuleInfo", ex);
+                return ATModuleInitResult.Failed;
+            }
             return base.InitInternal();
         }
 

@@ -52,6 +52,17 @@ namespace MessageStore.Tests
             }
             Assert.Equal(3, Host.Values("Users", "Users", "UserName").Length);
             Assert.Equal(3, Host.Values("UserAddresses", "UserAddresses", "Address").Length);
+
+            Host.ResetMailServer();
+            Host.ChangeSettings(a_settings =>
+            {
+                a_settings.CheckExternalMailserver = true;
+                a_settings.ExternalMailserver = "localhost";
+                a_settings.ExternalMailserverPortSmtp = 25;
+                a_settings.CheckIncomingMailservers = true;
+                a_settings.IncomingMailservers = new ATStringCollection { "no-such-host.invalid" };
+            });
+            Assert.Equal(ATModuleInitResult.Failed, new MessageStoreModuleInfo().Init());
         }
 
         [Fact]
