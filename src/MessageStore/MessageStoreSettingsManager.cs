@@ -203,6 +203,7 @@ namespace CALBEREL.Atlas.MessageStore
                 catch
                 {
                     messageStoreSettingsDirectory.Read();
+                    throw;
                 }
             }
         }
@@ -352,11 +353,12 @@ namespace CALBEREL.Atlas.MessageStore
         {
             try
             {
-                if (MessageStoreSettingsChanged != null)
+                var settingsChanged = MessageStoreSettingsChanged;
+                if (settingsChanged != null)
                 {
                     Task.Run(() =>
                     {
-                        MessageStoreSettingsChanged(this, EventArgs.Empty);
+                        settingsChanged(this, EventArgs.Empty);
                     });
                 }
             }
