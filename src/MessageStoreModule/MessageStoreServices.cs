@@ -408,7 +408,7 @@ namespace CALBEREL.Atlas.MessageStore
 						{
 							var userId = Guid.NewGuid().ToString();
 							m_ServerApi.AddUser(userId, username, user.FirstName + " " + user.LastName, "internal", user.Description,
-													"IVMailServer.local", 20480, true, (LumiSoft.MailServer.UserPermissions_enum)0xffff);
+													"IVMailServer.local", 20480, true, UserPermissions_enum.All);
 
 							var addressId = Guid.NewGuid().ToString();
 							var emailAddress = username + "@IVMailServer.local";
@@ -462,7 +462,7 @@ namespace CALBEREL.Atlas.MessageStore
 				{
 					var userId = Guid.NewGuid().ToString();
 					m_ServerApi.AddUser(userId, username, a_user.FirstName + " " + a_user.LastName, "internal", a_user.Description,
-											"IVMailServer.local", 20480, true, (LumiSoft.MailServer.UserPermissions_enum)0xffff);
+											"IVMailServer.local", 20480, true, UserPermissions_enum.All);
 
 					var addressId = Guid.NewGuid().ToString();
 					var emailAddress = username + "@IVMailServer.local";
