@@ -238,7 +238,7 @@ namespace CALBEREL.Atlas.MessageStore
 
 			try
 			{
-				Log.Module.LOG_DEBUG("MessageStoreServices.SearchUserMailbox", "Query: {0}", (object)a_query);
+				Log.Module.LOG_DEBUG("MessageStoreServices.SearchUserMailbox", "Query: {0}", a_query);
 
 				StringCollection parts = new StringCollection();
 				parts.AddRange(a_query.Split(';'));
@@ -1147,11 +1147,9 @@ namespace CALBEREL.Atlas.MessageStore
 							}
 							break;
 						case RelayTypes.VoiceMail:
-							var setSecurityEntries = ROWFILTER_RELAY_VOICEMAIL;
-
 							using (var securityList = m_ServerApi.GetSecurityList())
 							{
-								securityList.RowFilter = setSecurityEntries;
+								securityList.RowFilter = ROWFILTER_RELAY_VOICEMAIL;
 								if (securityList.Count > 0)
 								{
 									string oldPattern;
@@ -1212,8 +1210,7 @@ namespace CALBEREL.Atlas.MessageStore
 							}
 						}
 
-						bool checkIncomingMailservers = messageStoreSettings.CheckIncomingMailservers;
-						if (checkIncomingMailservers)
+						if (messageStoreSettings.CheckIncomingMailservers)
 						{
 							foreach (string serverMailserver in messageStoreSettings.IncomingMailservers)
 							{
@@ -1230,9 +1227,8 @@ namespace CALBEREL.Atlas.MessageStore
 									}
 									if (!string.IsNullOrEmpty(ipAddress))
 									{
-										long ipValue = IP_to_long(ipAddress);
-										long iPAddressAsLong = ipValue;
-										m_ServerApi.AddSecurityEntry(ATGuid.NewGuid().ToString(), "Allow SMTP access to: " + ipAddress, "SMTP", "IP", "Allow", ipAddress, iPAddressAsLong, iPAddressAsLong);
+										long ipAddressAsLong = IP_to_long(ipAddress);
+										m_ServerApi.AddSecurityEntry(ATGuid.NewGuid().ToString(), "Allow SMTP access to: " + ipAddress, "SMTP", "IP", "Allow", ipAddress, ipAddressAsLong, ipAddressAsLong);
 									}
 									else
 									{
@@ -1244,8 +1240,7 @@ namespace CALBEREL.Atlas.MessageStore
 
 							//allow localhost
 							string localhostAddress = IPAddress.Loopback.ToString();
-							long localhostValue = IP_to_long(localhostAddress);
-							long localhostAsLong = localhostValue;
+							long localhostAsLong = IP_to_long(localhostAddress);
 							m_ServerApi.AddSecurityEntry(ATGuid.NewGuid().ToString(), "Allow SMTP access to localhost", "SMTP", "IP", "Allow", localhostAddress, localhostAsLong, localhostAsLong);
 
 							//allow all server ips
@@ -1256,8 +1251,7 @@ namespace CALBEREL.Atlas.MessageStore
 								if (localIP.AddressFamily == AddressFamily.InterNetwork)
 								{
 									var ipString = localIP.ToString();
-									var ipValue = IP_to_long(ipString);
-									var ipAsLong = ipValue;
+									var ipAsLong = IP_to_long(ipString);
 									m_ServerApi.AddSecurityEntry(ATGuid.NewGuid().ToString(), "Allow SMTP access to: " + ipString, "SMTP", "IP", "Allow", ipString, ipAsLong, ipAsLong);
 								}
 							}
@@ -1390,8 +1384,7 @@ namespace CALBEREL.Atlas.MessageStore
 						if (localIP.AddressFamily == AddressFamily.InterNetwork)
 						{
 							var ipString = localIP.ToString();
-							var ipValue = IP_to_long(localIP.ToString());
-							var ipAsLong = ipValue;
+							var ipAsLong = IP_to_long(ipString);
 							m_ServerApi.AddSecurityEntry(ATGuid.NewGuid().ToString(), "Allow relay to local IP: " + ipString, "SMTP", "IP", "Allow Relay", ipString, ipAsLong, ipAsLong);
 						}
 					}
@@ -1667,8 +1660,7 @@ namespace CALBEREL.Atlas.MessageStore
 						return false;
 					}
 
-					var enabled = Convert.ToBoolean(settsRow["WatchDogSMTP"]);
-					return enabled;
+					return Convert.ToBoolean(settsRow["WatchDogSMTP"]);
 				}
 				catch
 				{
@@ -1689,8 +1681,7 @@ namespace CALBEREL.Atlas.MessageStore
 						return false;
 					}
 
-					var enabled = Convert.ToBoolean(settsRow["WatchDogIMAP"]);
-					return enabled;
+					return Convert.ToBoolean(settsRow["WatchDogIMAP"]);
 				}
 				catch
 				{
@@ -1711,8 +1702,7 @@ namespace CALBEREL.Atlas.MessageStore
 						return false;
 					}
 
-					var enabled = Convert.ToBoolean(settsRow["WatchDogKillProcess"]);
-					return enabled;
+					return Convert.ToBoolean(settsRow["WatchDogKillProcess"]);
 				}
 				catch
 				{
