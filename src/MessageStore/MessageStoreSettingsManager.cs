@@ -229,10 +229,10 @@ namespace CALBEREL.Atlas.MessageStore
                         IEnumerable<TcpConnection> tcpConnection = connections.Where(c => c.LocalPort == portImap);
                         if (tcpConnection.Count() > 0)
                         {
-                            TcpConnection connectionUserd = tcpConnection.FirstOrDefault(c => c.ProcessName != "lsmailserver");
-                            if (!string.IsNullOrEmpty(connectionUserd.ProcessName))
+                            TcpConnection connectionUsed = tcpConnection.FirstOrDefault(c => c.ProcessName != "lsmailserver");
+                            if (!string.IsNullOrEmpty(connectionUsed.ProcessName))
                             {
-                                errorMessages.Add(ResX.Ids_ExceptionMailServerPortImapOccupied(portImap, connectionUserd.ProcessName));
+                                errorMessages.Add(ResX.Ids_ExceptionMailServerPortImapOccupied(portImap, connectionUsed.ProcessName));
                                 settingsToCheck.AddRange(new[] { MessageStoreSrvDefines.MessageStore.ExtendedProperties.ExtendedPropertyInternalMailserver.Item1, MessageStoreSrvDefines.MessageStore.ExtendedProperties.ExtendedPropertyInternalMailserverPortImap.Item1 });
                             }
                         }
@@ -244,10 +244,10 @@ namespace CALBEREL.Atlas.MessageStore
                         IEnumerable<TcpConnection> tcpConnection = connections.Where(c => c.LocalPort == portSmtp);
                         if (tcpConnection.Count() > 0)
                         {
-                            TcpConnection connectionUserd = tcpConnection.FirstOrDefault(c => c.ProcessName != "lsmailserver");
-                            if (!string.IsNullOrEmpty(connectionUserd.ProcessName))
+                            TcpConnection connectionUsed = tcpConnection.FirstOrDefault(c => c.ProcessName != "lsmailserver");
+                            if (!string.IsNullOrEmpty(connectionUsed.ProcessName))
                             {
-                                errorMessages.Add(ResX.Ids_ExceptionMailServerPortSmtpOccupied(portSmtp, connectionUserd.ProcessName));
+                                errorMessages.Add(ResX.Ids_ExceptionMailServerPortSmtpOccupied(portSmtp, connectionUsed.ProcessName));
                                 settingsToCheck.AddRange(new[] { MessageStoreSrvDefines.MessageStore.ExtendedProperties.ExtendedPropertyInternalMailserver.Item1, MessageStoreSrvDefines.MessageStore.ExtendedProperties.ExtendedPropertyInternalMailserverPortSmtp.Item1 });
                             }
                         }
