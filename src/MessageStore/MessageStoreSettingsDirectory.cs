@@ -3,10 +3,7 @@ using CALBEREL.Atlas.Resource;
 
 namespace CALBEREL.Atlas.MessageStore
 {
-    [ATDirectoryClass(new string[1]
-    {
-        "calberelAtlasEMailGateway"
-    })]
+    [ATDirectoryClass(new[] { "calberelAtlasEMailGateway" })]
     public class MessageStoreSettingsDirectory : ATDirectoryClass
     {
         [ATDirectoryClassMember("calberelAtlasEMailGateway_CheckExternalMailserver", ATSchemaAttribute.attrBoolean)]
